@@ -425,11 +425,12 @@ sealed class Bridge
         if (dialog.ShowDialog(_form) != System.Windows.Forms.DialogResult.OK) return null;
         string path = dialog.SelectedPath;
         // The check is a plain prefix match, case-insensitive, against Program Files, Program
-        // Files (x86) and the Windows folder.
+        // Files (x86) and the Windows folder. A blank one (where the system has no such folder)
+        // is left out, since every path starts with "".
         if (new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                     Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
-            .Any(b => path.StartsWith(b, StringComparison.OrdinalIgnoreCase)))
+            .Any(b => b.Length > 0 && path.StartsWith(b, StringComparison.OrdinalIgnoreCase)))
             throw new UserFacingException("Apps here update themselves, and Windows protects that folder. Choose a folder of your own instead, such as one in Documents or on another drive.");
         ApplySettings(new JsonObject { ["libraryFolder"] = path });
         return new { folder = path };

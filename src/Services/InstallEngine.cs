@@ -594,8 +594,8 @@ internal sealed class InstallEngine
         long? total = response.Content.Headers.ContentLength is long length
             ? length + existing : expectedSize;
 
-        await using (Stream input = await response.Content.ReadAsStreamAsync(ct))
-        await using (FileStream output = new(part, existing > 0 ? FileMode.Append : FileMode.Create,
+        using (Stream input = await response.Content.ReadAsStreamAsync(ct))
+        using (FileStream output = new(part, existing > 0 ? FileMode.Append : FileMode.Create,
             FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
         {
             var buffer = new byte[64 * 1024];
@@ -645,7 +645,7 @@ internal sealed class InstallEngine
         if (!string.IsNullOrWhiteSpace(sha256))
         {
             Report(item.Id, "verifying", 0, null, "Checking the download of " + item.Name);
-            await using FileStream check = File.OpenRead(part);
+            using FileStream check = File.OpenRead(part);
             string hash = Convert.ToHexString(await SHA256.HashDataAsync(check, ct));
             if (!hash.Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
@@ -913,11 +913,11 @@ internal sealed class InstallEngine
     /// <summary>A project is only ever removed from inside the library, never from somewhere else on disk.</summary>
     private static bool IsInsideLibrary(string folder)
     {
-        // Both sides end with a backslash, so a sibling folder like "Library2" doesn't match
-        // "Library". The length check refuses the library root itself.
-        string full = Path.GetFullPath(folder).TrimEnd('\\') + '\\';
+        // Both sides end with the directory separator, so a sibling folder like "Library2" doesn't
+        // match "Library". The length check refuses the library root itself.
+        string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return new[] { Store.Settings.EffectiveLibrary, Paths.DefaultLibrary }
-            .Select(r => Path.GetFullPath(r).TrimEnd('\\') + '\\')
+            .Select(r => Path.GetFullPath(r).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)
             .Any(r => full.StartsWith(r, StringComparison.OrdinalIgnoreCase) && full.Length > r.Length);
     }
 
