@@ -19,7 +19,8 @@ sealed class Launcher : IDisposable
     private readonly List<JsonObject> _messages = [];
     private readonly List<string> _errors = [];
     private Process _process = null!;
-    private int _nextId, _seen;
+    private readonly HashSet<int> _taken = [];
+    private int _nextId;
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "privotix-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     public string Home => Path.Combine(Root, "home");
@@ -66,7 +67,8 @@ sealed class Launcher : IDisposable
     {
         string id = Interlocked.Increment(ref _nextId).ToString();
         Send(new JsonObject { ["id"] = id, ["method"] = method, ["args"] = args ?? new JsonObject() });
-        return Wait(m => m["id"]?.ToString() == id, seconds, "the reply to " + method).Message;
+        int index = Wait((m, _) => m["id"]?.ToString() == id, seconds, "reply to " + method);
+        lock (_messages) return _messages[index];
     }
 
     /// <summary>The result of a request that must succeed.</summary>
@@ -87,13 +89,22 @@ sealed class Launcher : IDisposable
 
     public void Send(JsonObject message) => _process.StandardInput.WriteLine(message.ToJsonString());
 
-    /// <summary>The next event of that name (after the last one waited for) whose data matches.</summary>
+    /// <summary>The first event of that name, not already taken by an earlier call, whose data matches.</summary>
     public JsonNode Event(string name, Func<JsonNode, bool>? where = null, int seconds = 60)
     {
-        var (message, index) = Wait(m => m["event"]?.ToString() == name && (where == null || where(m["data"]!)), seconds, "the event " + name, _seen);
-        _seen = index + 1;
-        return message["data"]!;
+        int index = Wait((m, i) => !_taken.Contains(i) && m["event"]?.ToString() == name && (where == null || where(m["data"]!)), seconds, "event " + name);
+        lock (_messages) { _taken.Add(index); return _messages[index]["data"]!; }
     }
+
+    /// <summary>The outcome of a long job: its jobDone message, after checking whether it succeeded.</summary>
+    public string JobDone(string id, bool ok = true, int seconds = 120)
+    {
+        JsonNode done = Event("jobDone", d => d["id"]!.ToString() == id, seconds);
+        Assert.True(done["ok"]!.GetValue<bool>() == ok, done["message"]!.ToString());
+        return done["message"]!.ToString();
+    }
+
+    public JsonNode Status(string id) => Result("status", new JsonObject { ["id"] = id })!;
 
     /// <summary>Waits for a line on standard error that holds the text.</summary>
     public void WaitError(string text, int seconds = 30)
@@ -104,24 +115,50 @@ sealed class Launcher : IDisposable
                 if (!Monitor.Wait(_messages, Deadline(deadline))) throw new TimeoutException($"No \"{text}\" on standard error: {string.Join("\n", _errors)}");
     }
 
+    /// <summary>Where Mono keeps the values of this launcher's HKCU key: files under HOME, folders in lower case.</summary>
+    public string RegistryFile(string key)
+        => Path.Combine(new[] { Home, ".mono", "registry", "CurrentUser" }.Concat(key.ToLowerInvariant().Split('\\')).Append("values.xml").ToArray());
+
+    public void SetRegistry(string key, string name, string value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile(key))!);
+        File.WriteAllText(RegistryFile(key), $"<values><value name=\"{name}\" type=\"string\">{System.Security.SecurityElement.Escape(value)}</value></values>");
+    }
+
+    /// <summary>What a test runs beside the launcher, such as xclip; its standard output.</summary>
+    public static string Run(string file, string args)
+    {
+        using Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    /// <summary>What the shell stand-in was asked to open, once it has been asked that many times.</summary>
+    public string[] Opened(int count)
+    {
+        for (int i = 0; i < 100 && (!File.Exists(ShellLog) || File.ReadAllLines(ShellLog).Length < count); i++) Thread.Sleep(100);
+        return File.ReadAllLines(ShellLog);
+    }
+
     public bool Exited(int seconds = 20) => _process.WaitForExit(seconds * 1000);
 
     public void Dispose()
     {
         // A launcher that restarted itself is no child of ours: every process started from this folder goes.
-        Process.Start("pkill", $"-f \"{Root}\"")?.WaitForExit();
+        Run("pkill", $"-f \"{Root}\"");
         try { _process.Kill(); } catch (InvalidOperationException) { }
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    private (JsonObject Message, int Index) Wait(Func<JsonObject, bool> match, int seconds, string what, int from = 0)
+    private int Wait(Func<JsonObject, int, bool> match, int seconds, string what)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         lock (_messages)
             while (true)
             {
-                for (int i = from; i < _messages.Count; i++)
-                    if (match(_messages[i])) return (_messages[i], i);
+                for (int i = 0; i < _messages.Count; i++)
+                    if (match(_messages[i], i)) return i;
                 if (!Monitor.Wait(_messages, Deadline(deadline)))
                     throw new TimeoutException($"No {what} within {seconds} s. Standard error:\n{string.Join("\n", _errors)}");
             }
