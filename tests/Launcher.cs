@@ -71,6 +71,21 @@ sealed class Launcher : IDisposable
         lock (_messages) return _messages[index];
     }
 
+    /// <summary>init, from the launcher that a restart started in this one's place; requests the old one took are sent again.</summary>
+    public JsonNode Restarted(Func<JsonNode, bool> ready)
+    {
+        for (int tries = 0; ; tries++)
+        {
+            try
+            {
+                JsonObject reply = Call("init", seconds: 5);
+                if (reply["ok"]!.GetValue<bool>() && ready(reply["result"]!)) return reply["result"]!;
+            }
+            catch (TimeoutException) when (tries < 12) { }
+            Thread.Sleep(500);
+        }
+    }
+
     /// <summary>The result of a request that must succeed.</summary>
     public JsonNode? Result(string method, JsonObject? args = null, int seconds = 60)
     {
@@ -147,7 +162,6 @@ sealed class Launcher : IDisposable
     {
         // A launcher that restarted itself is no child of ours: every process started from this folder goes.
         Run("pkill", $"-f \"{Root}\"");
-        try { _process.Kill(); } catch (InvalidOperationException) { }
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
