@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Xunit;
 
+// One launcher at a time: they share the display, where the tests look for windows and balloons.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PrivoTix.Launcher.Tests;
 
 /// <summary>
@@ -154,6 +157,14 @@ sealed class Launcher : IDisposable
     {
         for (int i = 0; i < 100 && (!File.Exists(ShellLog) || File.ReadAllLines(ShellLog).Length < count); i++) Thread.Sleep(100);
         return File.ReadAllLines(ShellLog);
+    }
+
+    /// <summary>Whether a window with this title (a tray balloon's is its text) shows on the display within the time.</summary>
+    public static bool Window(string title, int seconds = 10)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; Thread.Sleep(200))
+            if (Run("xwininfo", $"-name \"{title}\"").Contains("IsViewable")) return true;
+        return false;
     }
 
     public bool Exited(int seconds = 20) => _process.WaitForExit(seconds * 1000);

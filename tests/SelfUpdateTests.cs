@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PrivoTix.Launcher.Tests;
@@ -62,5 +63,21 @@ public class SelfUpdateTests
         Assert.True(launcher.Exited());
         launcher.Start();
         Assert.Equal("1.1.0", launcher.Restarted(i => i["app"]!["version"]!.ToString() == "1.1.0")["app"]!["justUpdated"]!.ToString());
+    }
+
+    [Fact]
+    public void A_download_that_fails_its_checksum_is_thrown_away()
+    {
+        string feed = Path.Combine(Launcher.Site, "www", "privotix.com", "launcher", "latest.json");
+        string served = File.ReadAllText(feed);
+        File.WriteAllText(feed, Regex.Replace(served, "\"sha256\": \"\\w+\"", "\"sha256\": \"" + new string('0', 64) + "\""));
+        try
+        {
+            using var launcher = new Launcher();
+            Assert.StartsWith("The launcher update didn't match its published checksum", launcher.Error("launcherUpdateInstall"));
+            Assert.False(Directory.Exists(Path.Combine(launcher.Data, "update")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(launcher.Data, "Downloads")));
+        }
+        finally { File.WriteAllText(feed, served); }
     }
 }

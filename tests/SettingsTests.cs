@@ -71,4 +71,34 @@ public class SettingsTests
         Assert.Contains(Path.Combine(launcher.Data, "launcher.log"), opened);
         Assert.Contains("https://privotix.com/guides/", opened);
     }
+
+    [Fact]
+    public void Started_in_the_background_it_stays_hidden_checks_and_announces_each_new_version_and_finished_job_once()
+    {
+        using var launcher = new Launcher();
+        launcher.Result("refresh", new JsonObject { ["force"] = true });
+        launcher.Result("install", new JsonObject { ["id"] = "sample-zip" });
+        launcher.JobDone("sample-zip");
+        File.WriteAllText(Path.Combine(launcher.Library, "Zip App", "app.json"), "{ \"version\": \"1.0.0\" }");
+        launcher.Result("saveSettings", new JsonObject { ["settings"] = new JsonObject { ["launcherUpdates"] = "off" } });
+        launcher.Result("quit");
+        Assert.True(launcher.Exited());
+
+        // Its first background check finds the update and announces it; the window is never shown.
+        launcher.Start("--background");
+        Assert.True(Launcher.Window("PrivoTix Zip App 1.5.0 is ready to install."), "no balloon: PrivoTix Zip App 1.5.0 is ready to install.");
+        Assert.False(Launcher.Window("PrivoTix Launcher", seconds: 1));
+
+        // A finished job is announced while the window is hidden, in the balloon's place; the same update isn't again.
+        launcher.Result("install", new JsonObject { ["id"] = "sample-setup" });
+        launcher.JobDone("sample-setup");
+        Assert.True(Launcher.Window("PrivoTix Sample version 2.0.0 is installed."), "no balloon: PrivoTix Sample version 2.0.0 is installed.");
+        launcher.Result("refresh", new JsonObject { ["force"] = true });
+        Assert.False(Launcher.Window("PrivoTix Zip App 1.5.0 is ready to install.", seconds: 3));
+
+        launcher.Result("saveSettings", new JsonObject { ["settings"] = new JsonObject { ["notifyInstallFinished"] = false } });
+        launcher.Result("uninstall", new JsonObject { ["id"] = "sample-setup" });
+        launcher.JobDone("sample-setup");
+        Assert.False(Launcher.Window("PrivoTix Sample has been removed.", seconds: 3));
+    }
 }
