@@ -31,6 +31,7 @@ sealed class Launcher : IDisposable
     public string Data => Path.Combine(Home, ".local", "share", "PrivoTix", "Launcher");
     public string Library => Path.Combine(Home, "PrivoTix");
     public string ShellLog => Path.Combine(Root, "explorer.log");
+    private string LogText => File.Exists(Path.Combine(Data, "launcher.log")) ? File.ReadAllText(Path.Combine(Data, "launcher.log")) : "";
 
     public Launcher(params string[] args)
     {
@@ -118,7 +119,7 @@ sealed class Launcher : IDisposable
     public string JobDone(string id, bool ok = true, int seconds = 120)
     {
         JsonNode done = Event("jobDone", d => d["id"]!.ToString() == id, seconds);
-        Assert.True(done["ok"]!.GetValue<bool>() == ok, done["message"]!.ToString());
+        Assert.True(done["ok"]!.GetValue<bool>() == ok, done["message"] + "\n" + LogText);
         return done["message"]!.ToString();
     }
 
@@ -185,7 +186,7 @@ sealed class Launcher : IDisposable
                 for (int i = 0; i < _messages.Count; i++)
                     if (match(_messages[i], i)) return i;
                 if (!Monitor.Wait(_messages, Deadline(deadline)))
-                    throw new TimeoutException($"No {what} within {seconds} s. Standard error:\n{string.Join("\n", _errors)}");
+                    throw new TimeoutException($"No {what} within {seconds} s. Standard error:\n{string.Join("\n", _errors)}\n{LogText}");
             }
     }
 
