@@ -34,7 +34,7 @@ public class InstallTests
         Assert.Equal("2.0.0", status["installedVersion"]!.ToString());
         Assert.Equal("2.0.0", status["latestVersion"]!.ToString());
         string folder = Path.Combine(launcher.Library, "Sample Portable");
-        string shortcut = Path.Combine(launcher.Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "PrivoTix", "PrivoTix Sample Portable.lnk");
+        string shortcut = Path.Combine(launcher.StartMenu, "PrivoTix Sample Portable.lnk");
         Assert.Equal(0x4C, File.ReadAllBytes(shortcut)[0]);
 
         launcher.Result("launch", Id("sample-portable"));
@@ -75,7 +75,7 @@ public class InstallTests
         Assert.Equal("1.5.0", updated["installedVersion"]!.ToString());
         Assert.False(updated["updateAvailable"]!.GetValue<bool>());
 
-        string shortcut = Path.Combine(launcher.Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "PrivoTix", "PrivoTix Zip App.lnk");
+        string shortcut = Path.Combine(launcher.StartMenu, "PrivoTix Zip App.lnk");
         Assert.True(File.Exists(shortcut));
         launcher.Result("uninstall", Id("sample-zip"));
         launcher.JobDone("sample-zip");

@@ -31,6 +31,7 @@ sealed class Launcher : IDisposable
     public string Data => Path.Combine(Home, ".local", "share", "PrivoTix", "Launcher");
     public string Library => Path.Combine(Home, "PrivoTix");
     public string ShellLog => Path.Combine(Root, "explorer.log");
+    public string StartMenu => Path.Combine(Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "PrivoTix");
     private string LogText => File.Exists(Path.Combine(Data, "launcher.log")) ? File.ReadAllText(Path.Combine(Data, "launcher.log")) : "";
 
     public Launcher(params string[] args)

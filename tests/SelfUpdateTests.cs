@@ -18,7 +18,7 @@ public class SelfUpdateTests
         JsonNode init = launcher.Restarted(i => i["app"]!["runningFromInstall"]!.GetValue<bool>());
         Assert.True(init["app"]!["isInstalled"]!.GetValue<bool>());
         Assert.True(init["settings"]!["welcomeDone"]!.GetValue<bool>());
-        Assert.True(File.Exists(Path.Combine(launcher.Home, ".config", "Microsoft", "Windows", "Start Menu", "Programs", "PrivoTix", "PrivoTix Launcher.lnk")));
+        Assert.True(File.Exists(Path.Combine(launcher.StartMenu, "PrivoTix Launcher.lnk")));
         Assert.True(File.Exists(Path.Combine(launcher.Home, "Desktop", "PrivoTix Launcher.lnk")));
         Assert.False(launcher.Result("installLauncher", new JsonObject { ["desktop"] = false })!["restarting"]!.GetValue<bool>());
     }
