@@ -342,11 +342,13 @@ sealed class Bridge
 
     private async Task RunJob(CatalogItem item, Func<Task<string>> job, string kind)
     {
-        // Status is emitted before awaiting so the page sees the busy state straight away.
+        // The job marks the project busy before its first await, so the status emitted next
+        // shows the busy state straight away.
+        Task<string> running = job();
         Emit("status", _engine.Status(item));
         try
         {
-            string message = await job();
+            string message = await running;
             Emit("jobDone", new { id = item.Id, kind, ok = true, message });
             if (Store.Settings.NotifyInstallFinished && !_form.ContainsFocus)
                 _ui.Post(_ => _form.Notify(item.Name, message), null);

@@ -412,7 +412,7 @@ internal sealed class InstallEngine
         var info = new ProcessStartInfo(target) { UseShellExecute = true };
         if (File.Exists(target)) info.WorkingDirectory = Path.GetDirectoryName(target);
         // A web or steam: address goes to the shell, which opens it under Mono too.
-        if (File.Exists(target)) Process.Start(info); else Paths.OpenInShell(target);
+        if (File.Exists(target)) Process.Start(info)?.Dispose(); else Paths.OpenInShell(target);
         return "Starting " + (item.Game?.Name ?? item.Name)
                + (target.StartsWith("steam:", StringComparison.OrdinalIgnoreCase) ? " through Steam." : ".");
     }
