@@ -112,7 +112,7 @@ internal sealed class InstallEngine
         }
 
         LatestRelease? latest = Latest(item.Id);
-        (bool installed, string? installedVersion, string? installPath, bool hashMatches) =
+        (bool installed, string? installedVersion, string? installPath, bool hashDiffers) =
             Detect(item, gameFolder, latest);
         s.Installed = installed;
         s.InstalledVersion = installedVersion;
@@ -128,7 +128,7 @@ internal sealed class InstallEngine
             // latest release. That counts as an update even when no version can be read from the
             // file.
             s.UpdateAvailable = installed
-                && (hashMatches || Versions.IsNewer(latest.Version, installedVersion));
+                && (hashDiffers || Versions.IsNewer(latest.Version, installedVersion));
             // If the installed version equals the feed's version, the feed's display form is shown
             // instead. This keeps both sides of the screen in the same format.
             if (installedVersion is not null
@@ -245,7 +245,7 @@ internal sealed class InstallEngine
             && (game.Exe is null || File.Exists(Path.Combine(folder, game.Exe)));
     }
 
-    private (bool Installed, string? Version, string? Path, bool HashMatches) Detect(
+    private (bool Installed, string? Version, string? Path, bool HashDiffers) Detect(
         CatalogItem item, string? gameFolder, LatestRelease? latest)
     {
         // Whatever this launcher wrote last time, even if the folder has since moved.
