@@ -380,9 +380,9 @@ internal sealed class InstallEngine
                 // For launch type "game", paths outside the game folder are tried first. Then a
                 // Steam launch is used when the game was found through Steam. Only after that are
                 // paths inside the game folder tried.
-                var notInstallTree = launch.Paths.Where(p => !p.Contains("{game}"));
-                string? hardPaths = FirstExisting(notInstallTree, gameFolder, installPath);
-                if (hardPaths is not null) return hardPaths;
+                var outsideGamePaths = launch.Paths.Where(p => !p.Contains("{game}"));
+                string? outsideGame = FirstExisting(outsideGamePaths, gameFolder, installPath);
+                if (outsideGame is not null) return outsideGame;
                 if (viaSteam && item.Game?.SteamAppId is int id) return $"steam://rungameid/{id}";
                 return FirstExisting(launch.Paths, gameFolder, installPath);
             default:
