@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
 using PrivoTix.Launcher.Services;
-using SelfManager = PrivoTix.Launcher.Services.SelfManager;
 
 namespace PrivoTix.Launcher;
 

@@ -12,9 +12,8 @@ internal static class Feeds
         if (spec is null || string.IsNullOrEmpty(spec.Url)) return null;
         // The appended t=<unix seconds> makes each fetch a distinct URL, so caches between client
         // and feed don't serve stale text.
-        var url = spec.Url;                                  // cache-bust all feed fetches
-        var sep = url.Contains('?') ? "&" : "?";
-        var uncached = url + sep + "t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var sep = spec.Url.Contains('?') ? "&" : "?";
+        var uncached = spec.Url + sep + "t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var text = await Http.Client.GetStringAsync(uncached, ct);
         // An unknown feed type throws rather than returning null, so the caller sees it as a feed
         // error.

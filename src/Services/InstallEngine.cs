@@ -276,7 +276,7 @@ internal sealed class InstallEngine
                             string? location = SystemInfo.UninstallValue(d.Key, "InstallLocation");
                             if (location is not null && d.Path is not null)
                             {
-                                string file = SystemInfo.FileVersion(System.IO.Path.Combine(location, d.Path));
+                                string? file = SystemInfo.FileVersion(Path.Combine(location, d.Path));
                                 if (file is not null) uninstallVersion = file;
                             }
                             return (true, uninstallVersion, location, false);
@@ -289,8 +289,8 @@ internal sealed class InstallEngine
                         if (!File.Exists(live)) break;
                         // For paths under the game folder, the game folder is reported as the
                         // install path, not the file's own subfolder.
-                        string where = d.Path.Contains("{game}") ? gameFolder! : System.IO.Path.GetDirectoryName(live)!;
-                        string feedName = d.FeedFile ?? System.IO.Path.GetFileName(live);
+                        string where = d.Path.Contains("{game}") ? gameFolder! : Path.GetDirectoryName(live)!;
+                        string feedName = d.FeedFile ?? Path.GetFileName(live);
                         // If the file's hash equals the feed hash, the file is the latest version.
                         // If it differs, the version is unknown and the last value marks it for an
                         // update. If the feed lists no hash for this file, the recorded version is
@@ -318,7 +318,7 @@ internal sealed class InstallEngine
                             _ => null,
                         };
                         return (true, version ?? record?.Version,
-                                d.Path.Contains("{game}") ? gameFolder : System.IO.Path.GetDirectoryName(target), false);
+                                d.Path.Contains("{game}") ? gameFolder : Path.GetDirectoryName(target), false);
                 }
             }
             catch (Exception ex)
@@ -566,8 +566,7 @@ internal sealed class InstallEngine
         // Characters that aren't allowed in file names are removed from the server's name, so it
         // can't point outside the downloads folder.
         string safeName = string.Concat(fileName.Split(Path.GetInvalidFileNameChars()));
-        string downloads = Paths.Downloads;
-        string final = Path.Combine(downloads, $"{item.Id}-{(version.Length > 0 ? version : "latest")}-{safeName}");
+        string final = Path.Combine(Paths.Downloads, $"{item.Id}-{(version.Length > 0 ? version : "latest")}-{safeName}");
         string part = final + ".part";
 
         // A leftover finished file is removed so that a new download is always checked again. A
@@ -944,10 +943,10 @@ internal sealed class InstallEngine
         string name = item.Install?.StartMenuName ?? item.Name;
         try
         {
-            created.Add(Shortcuts.Create(System.IO.Path.Combine(Paths.StartMenuFolder, name + ".lnk"),
+            created.Add(Shortcuts.Create(Path.Combine(Paths.StartMenuFolder, name + ".lnk"),
                                          target, null, item.Name));
             if (Store.Settings.CreateDesktopShortcuts)
-                created.Add(Shortcuts.Create(System.IO.Path.Combine(Paths.Desktop, name + ".lnk"),
+                created.Add(Shortcuts.Create(Path.Combine(Paths.Desktop, name + ".lnk"),
                                              target, null, item.Name));
         }
         catch (Exception ex)
